@@ -134,7 +134,7 @@ namespace EnterpriseDT.Net.Ftp
             {
                 return true;
             }
-            if ((record.GetLastModified() - ftpFile.LastModified) > TimeSpan.FromMinutes(1))
+            if ((ftpFile.LastModified - record.GetLastModified()) > TimeSpan.FromMinutes(1))
             {
                 return true;
             }
