@@ -13,6 +13,8 @@ using EnterpriseDT.Util;
 using PuttyKeyFormats;
 using Renci.SshNet;
 using Renci.SshNet.Security;
+using Renci.SshNet.Security.Cryptography;
+using System.Security.Cryptography;
 
 namespace EnterpriseDT.Net.Ssh
 {
@@ -124,7 +126,7 @@ namespace EnterpriseDT.Net.Ftp
             client.Connect();
         }
 
-        private PrivateKeyFile LoadPrivateKey()
+        private IPrivateKeySource LoadPrivateKey()
         {
             byte[] keyFile = File.ReadAllBytes(ClientPrivateKeyFile);
             if (!PuttyPrivateKeyParser.IsPuttyKey(keyFile))
@@ -135,7 +137,10 @@ namespace EnterpriseDT.Net.Ftp
             if (pair is RSAKeyPair rsa)
             {
                 // RSAKeyPair keeps u = p^-1 mod q; SSH.NET wants q^-1 mod p, so p and q trade places.
-                return new PrivateKeyFile(new RsaKey(rsa.N.Value, rsa.E.Value, rsa.D.Value, rsa.Q.Value, rsa.P.Value, rsa.U.Value));
+                var key = new RsaKey(rsa.N.Value, rsa.E.Value, rsa.D.Value, rsa.Q.Value, rsa.P.Value, rsa.U.Value);
+                return new KeySource(
+                    new KeyHostAlgorithm("rsa-sha2-512", key, new RsaDigitalSignature(key, HashAlgorithmName.SHA512)),
+                    new KeyHostAlgorithm("rsa-sha2-256", key, new RsaDigitalSignature(key, HashAlgorithmName.SHA256)));
             }
             if (pair is ECDSAKeyPair ec)
             {
@@ -146,6 +151,17 @@ namespace EnterpriseDT.Net.Ftp
                 return new PrivateKeyFile(new EcdsaKey(ec.Algorithm.CurveName(), ec.Q, padded));
             }
             throw new SFTPException("SSH.NET cannot sign with a DSA key: " + ClientPrivateKeyFile);
+        }
+
+        /// <summary>Signs with the RSA SHA-2 algorithms, which OpenSSH 9 accepts.</summary>
+        private class KeySource : IPrivateKeySource
+        {
+            public KeySource(params HostAlgorithm[] algorithms)
+            {
+                HostKeyAlgorithms = algorithms;
+            }
+
+            public IReadOnlyCollection<HostAlgorithm> HostKeyAlgorithms { get; }
         }
 
         public void Close()
