@@ -17,11 +17,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
     /// <summary>Receives what arrives on a channel.</summary>
     public interface IChannelListener
     {
-        void OnOpenConfirmed();
-
         void OnData2(byte[] data, int offset, int length);
-
-        void OnExtendedData(int extType, byte[] data);
 
         void OnEof();
 
@@ -59,21 +55,24 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
         public SshTransport Transport { get; }
 
         /// <summary>
-        /// Runs command on the server for the channel. Its output goes to listener.OnData2 (its
-        /// error output to OnExtendedData); its end calls OnEof, then OnChannelClosed.
+        /// Runs command on the server for the channel. Its output goes to listener.OnData2; its
+        /// end calls OnEof, then OnChannelClosed.
         /// </summary>
         public void ExecCommand(SshChannelBase channel, IChannelListener listener, string command)
         {
             SshCommand sshCommand = client.CreateCommand(command);
             Task execution = sshCommand.ExecuteAsync();
             channel.Input = sshCommand.CreateInputStream();
-            listener.OnOpenConfirmed();
-            Task.Run(() => Pump(sshCommand.ExtendedOutputStream, (data, length) => listener.OnExtendedData(1, data[..length])));
             Task.Run(async () =>
             {
                 try
                 {
-                    Pump(sshCommand.OutputStream, (data, length) => listener.OnData2(data, 0, length));
+                    var buffer = new byte[16384];
+                    int read;
+                    while ((read = sshCommand.OutputStream.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        listener.OnData2(buffer, 0, read);
+                    }
                     listener.OnEof();
                     await execution;
                 }
@@ -88,16 +87,6 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
                 }
             });
         }
-
-        private static void Pump(Stream output, Action<byte[], int> deliver)
-        {
-            var buffer = new byte[16384];
-            int read;
-            while ((read = output.Read(buffer, 0, buffer.Length)) > 0)
-            {
-                deliver(buffer, read);
-            }
-        }
     }
 
     public abstract class SshChannelBase
@@ -108,13 +97,10 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
         protected SshChannelBase(SshConnection connection, ChannelType type, int id)
         {
             this.connection = connection;
-            Type = type;
             ChannelId = id;
         }
 
         public int ChannelId { get; }
-
-        public ChannelType Type { get; }
 
         public bool IsClosed => closed || connection.Transport.IsClosed();
 

@@ -126,14 +126,7 @@ namespace EnterpriseDT.Net.Ssh.Routrek.SSHC
 
         public void Decrypt(byte[] data, int offset, int length, byte[] result, int resultOffset)
         {
-            try
-            {
-                aes.DecryptCbc(new ReadOnlySpan<byte>(data, offset, length), iv, new Span<byte>(result, resultOffset, length), PaddingMode.None);
-            }
-            catch (CryptographicException e)
-            {
-                throw new SFTPException(e.Message);
-            }
+            aes.DecryptCbc(new ReadOnlySpan<byte>(data, offset, length), iv, new Span<byte>(result, resultOffset, length), PaddingMode.None);
         }
     }
 }

@@ -30,15 +30,7 @@ namespace EnterpriseDT.Net.Ftp.Ssh
     }
 
     /// <summary>An ECDSA public key: Q is the encoded point (0x04 | X | Y).</summary>
-    public class EcPublicKey
-    {
-        public EcPublicKey(byte[] q)
-        {
-            Q = q;
-        }
-
-        public byte[] Q { get; }
-    }
+    public record EcPublicKey(byte[] Q);
 
     public class PublicKeyFactory
     {
@@ -94,62 +86,14 @@ namespace EnterpriseDT.Net.Ssh.Routrek.PKI
         }
     }
 
-    public abstract class KeyPair
-    {
-    }
+    public abstract record KeyPair;
 
     /// <summary>RSA key pair; U is the inverse of P modulo Q.</summary>
-    public class RSAKeyPair : KeyPair
-    {
-        public RSAKeyPair(BigInteger e, BigInteger d, BigInteger n, BigInteger u, BigInteger p, BigInteger q)
-        {
-            E = e;
-            D = d;
-            N = n;
-            U = u;
-            P = p;
-            Q = q;
-        }
+    public record RSAKeyPair(BigInteger E, BigInteger D, BigInteger N, BigInteger U, BigInteger P, BigInteger Q) : KeyPair;
 
-        public BigInteger E { get; }
-        public BigInteger D { get; }
-        public BigInteger N { get; }
-        public BigInteger U { get; }
-        public BigInteger P { get; }
-        public BigInteger Q { get; }
-    }
+    public record DSAKeyPair(BigInteger P, BigInteger G, BigInteger Q, BigInteger Y, BigInteger X) : KeyPair;
 
-    public class DSAKeyPair : KeyPair
-    {
-        public DSAKeyPair(BigInteger p, BigInteger g, BigInteger q, BigInteger y, BigInteger x)
-        {
-            P = p;
-            G = g;
-            Q = q;
-            Y = y;
-            X = x;
-        }
-
-        public BigInteger P { get; }
-        public BigInteger G { get; }
-        public BigInteger Q { get; }
-        public BigInteger Y { get; }
-        public BigInteger X { get; }
-    }
-
-    public class ECDSAKeyPair : KeyPair
-    {
-        public ECDSAKeyPair(byte[] q, PublicKeyAlgorithm algorithm, EnterpriseDT.BouncyCastle.Math.BigInteger d)
-        {
-            Q = q;
-            Algorithm = algorithm;
-            D = d;
-        }
-
-        public byte[] Q { get; }
-        public PublicKeyAlgorithm Algorithm { get; }
-        public EnterpriseDT.BouncyCastle.Math.BigInteger D { get; }
-    }
+    public record ECDSAKeyPair(byte[] Q, PublicKeyAlgorithm Algorithm, EnterpriseDT.BouncyCastle.Math.BigInteger D) : KeyPair;
 }
 
 namespace EnterpriseDT.BouncyCastle.Math

@@ -39,33 +39,11 @@ namespace EnterpriseDT.Net.Ftp
         Resume,
     }
 
-    public class FTPFile
-    {
-        public FTPFile(string name, long size, DateTime lastModified)
-        {
-            Name = name;
-            Size = size;
-            LastModified = lastModified;
-        }
+    public record FTPFile(string Name, long Size, DateTime LastModified);
 
-        public string Name { get; }
-        public long Size { get; }
-        public DateTime LastModified { get; }
-    }
-
-    public class BytesTransferredEventArgs : EventArgs
-    {
-        public BytesTransferredEventArgs(long byteCount, long resumeOffset)
-        {
-            ByteCount = byteCount;
-            ResumeOffset = resumeOffset;
-        }
-
-        /// <summary>Bytes sent or received since the last event.</summary>
-        public long ByteCount { get; }
-        /// <summary>Where in the file the transfer began.</summary>
-        public long ResumeOffset { get; }
-    }
+    /// <summary>ByteCount: bytes sent or received since the last event; ResumeOffset: where in
+    /// the file the transfer began.</summary>
+    public record BytesTransferredEventArgs(long ByteCount, long ResumeOffset);
 
     public delegate void BytesTransferredHandler(object sender, BytesTransferredEventArgs e);
 
