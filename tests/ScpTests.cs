@@ -64,5 +64,30 @@ public class ScpTests : IDisposable
         channel.ReadAck();
         var e = Assert.Throws<IOException>(() => channel.SendFile(new MemoryStream(data), "x.bin", data.Length));
         Assert.Contains("No such file or directory", e.Message);
+        e = Assert.Throws<IOException>(() => Open("scp -f /no/such/file").ReceiveFiles(new MemoryStream()));
+        Assert.Contains("No such file or directory", e.Message);
+        Assert.ThrowsAny<IOException>(() => Open("true").ReceiveFiles(new MemoryStream()));
+    }
+
+    [Fact]
+    public async Task FilesOverTwoGigabytesAreSentAndReceivedWhole()
+    {
+        long size = (1L << 31) + 100;
+        string sparse = Path.Combine(SshServer.Temp(), "sparse.bin");
+        using (var file = File.Create(sparse))
+        {
+            file.SetLength(size);
+        }
+        var channel = Open("scp -t /dev/null");
+        channel.ReadAck();
+        using (var file = File.OpenRead(sparse))
+        {
+            channel.SendFile(file, "big.bin", size);
+        }
+        channel.Close();
+        var counted = new FileStream(Path.Combine(SshServer.Temp(), "received.bin"), FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
+        await Task.Run(() => Open("scp -f " + sparse).ReceiveFiles(counted)).WaitAsync(TimeSpan.FromMinutes(2));
+        Assert.Equal(size, counted.Length);
+        counted.Dispose();
     }
 }

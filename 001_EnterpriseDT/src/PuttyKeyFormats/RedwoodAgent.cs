@@ -464,6 +464,7 @@ namespace ScpChannels
             // The initial zero byte tells the sending side to start; no control line arrives
             // before it.
             SendOkAck();
+            bool received = false;
             while (true)
             {
                 string cmd;
@@ -471,8 +472,9 @@ namespace ScpChannels
                 {
                     cmd = ReadControlLine();
                 }
-                catch (IOException)
+                catch (EndOfStreamException) when (received)
                 {
+                    // The sender ends after its last file without an "E" line
                     return;
                 }
                 // An empty line would throw IndexOutOfRange here. ReadControlLine rejects only a
@@ -498,6 +500,7 @@ namespace ScpChannels
                         // before this side confirms.
                         ReadAck();
                         SendOkAck();  // sending confirmation as an ACK
+                        received = true;
                         continue;
                     default:
                         SendErrorMessage("Unexpected cmd: " + cmd);
@@ -601,7 +604,8 @@ namespace ScpChannels
             }
             if (c == -1)
             {
-                throw new IOException("SCP returned unexpected EOF");
+                // An end between two lines is an EndOfStreamException, which is an IOException
+                throw pos == 0 ? new EndOfStreamException("SCP returned unexpected EOF") : new IOException("SCP returned unexpected EOF");
             }
             if (buffer[0] == '\n')
             {
@@ -627,8 +631,7 @@ namespace ScpChannels
 
         private void ReceiveStream(Stream fs, long rest)
         {
-            // pos is an int, so files over 2 GB would overflow it.
-            int pos = 0;
+            long pos = 0;
             while (pos < rest)
             {
                 // Each read is capped at the buffer size or at the bytes left, whichever is
@@ -645,7 +648,7 @@ namespace ScpChannels
 
         private void SendStream(Stream fs, long rest)
         {
-            int pos = 0;
+            long pos = 0;
             while (pos < rest)
             {
                 int length = fs.Read(buffer, 0, (int)((rest - pos) < buffer.Length ? (rest - pos) : buffer.Length));
