@@ -118,6 +118,24 @@ public class TransferTests
     }
 
     [Fact]
+    public void StopDuringFailingDownloadsEndsPromptly()
+    {
+        var run = server.Agent("-l", "Debug", "-ri", "0:00:01", "-rf", "0:00:40");
+        var agent = System.Diagnostics.Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "CompleteAgent.dll") }.Concat(run.Args));
+        string inProgress = Path.Combine(run.Root, "downloads/inprogress");
+        SshServer.WaitFor(() => Directory.Exists(inProgress));
+        Directory.Delete(inProgress);
+        File.WriteAllText(Path.Combine(run.RemoteDown, "one.txt"), "one");
+        File.WriteAllText(Path.Combine(run.RemoteDown, "two.txt"), "two");
+        string log = Path.Combine(run.Root, "logs/diagnostics.log");
+        SshServer.WaitFor(() => File.ReadAllText(log).Contains("Downloading file"));
+        var stopping = DateTime.Now;
+        SshServer.Run("kill", "-TERM", agent.Id.ToString());
+        agent.WaitForExit();
+        Assert.InRange((DateTime.Now - stopping).TotalSeconds, 0, 15);
+    }
+
+    [Fact]
     public void SecondAgentOnTheSameFolderEndsWithItsMessage()
     {
         var run = server.Agent();

@@ -623,9 +623,9 @@ namespace EnterpriseDT.Net.Ftp
 			// built when they will be written.
 			if (Log.IsEnabledFor(level))
 			{
-				// ToString joins with Environment.NewLine, and splitting on '\n' turns the text
+				// ToString joins with Environment.NewLine, and splitting on it turns the text
 				// back into one log entry per setting.
-				foreach (var line in ToString().Split('\n'))
+				foreach (var line in ToString().Split(Environment.NewLine))
 				{
 					Log.Log(level, line);
 				}

@@ -17,6 +17,7 @@ namespace EnterpriseDT.Net.Ftp
 
         private readonly object processingLock = new object();
         private bool processing = false;
+        private bool rescanRequested = false;
 
         private bool polling = false;
 
@@ -192,6 +193,11 @@ namespace EnterpriseDT.Net.Ftp
                 logger.Debug("New file " + newFilePath);
             }
 
+            // Set before processing is read, so that a processor that is just finishing sees it
+            lock (processingLock)
+            {
+                rescanRequested = true;
+            }
             if (!processing)
             {
                 lock (processingLock)
@@ -227,7 +233,7 @@ namespace EnterpriseDT.Net.Ftp
                 {
                     EnsureFTPConnection(ftpDownloadConnection, Config.RemoteDownloadDir);
 
-                    foreach (var file in ftpDownloadConnection.GetFileInfos())
+                    foreach (var file in ftpDownloadConnection.GetFileInfos().TakeWhile(f => polling))
                     {
                         if (NewerFileOnServer(file))
                         {
@@ -283,7 +289,10 @@ namespace EnterpriseDT.Net.Ftp
                 {
                     File.Delete(downloadFailedFilePath);
                 }
-                File.Move(inProgressPath, downloadFailedFilePath);
+                if (File.Exists(inProgressPath))
+                {
+                    File.Move(inProgressPath, downloadFailedFilePath);
+                }
             }
         }
 
@@ -300,8 +309,9 @@ namespace EnterpriseDT.Net.Ftp
                 {
                     found = false;
                     retryDeadline = null;
+                    rescanRequested = false;
 
-                    var localFileEnum = Directory.EnumerateFileSystemEntries(Config.UploadDir).GetEnumerator();
+                    using var localFileEnum = Directory.EnumerateFileSystemEntries(Config.UploadDir).GetEnumerator();
 
                     while (processing && localFileEnum.MoveNext())
                     {
@@ -352,8 +362,16 @@ namespace EnterpriseDT.Net.Ftp
             }
             finally
             {
-                processing = false;
+                lock (processingLock)
+                {
+                    processing = false;
+                }
                 logger.Debug("Finished processing files");
+                // A file that arrived after the last pass began found processing still set
+                if (rescanRequested && watcher.EnableRaisingEvents)
+                {
+                    ProcessAsync();
+                }
             }
         }
 
@@ -464,6 +482,7 @@ namespace EnterpriseDT.Net.Ftp
                 (existsOnServer, matches, _) = GetDifferencesFromServer(localStream, remotePath, ref localCrc);
 
                 bool tempFileExists, tempMatches, resumable;
+                localCrc = null;
                 (tempFileExists, tempMatches, resumable) = GetDifferencesFromServer(localStream, remoteTempPath, ref localCrc);
 
                 if (matches)
