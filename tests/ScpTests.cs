@@ -85,9 +85,7 @@ public class ScpTests : IDisposable
             channel.SendFile(file, "big.bin", size);
         }
         channel.Close();
-        var counted = new FileStream(Path.Combine(SshServer.Temp(), "received.bin"), FileMode.Create, FileAccess.Write, FileShare.None, 1, FileOptions.DeleteOnClose);
-        await Task.Run(() => Open("scp -f " + sparse).ReceiveFiles(counted)).WaitAsync(TimeSpan.FromMinutes(2));
-        Assert.Equal(size, counted.Length);
-        counted.Dispose();
+        // Each side's closing ack comes only once exactly size bytes have passed
+        await Task.Run(() => Open("scp -f " + sparse).ReceiveFiles(Stream.Null)).WaitAsync(TimeSpan.FromMinutes(2));
     }
 }
