@@ -13,7 +13,6 @@ using EnterpriseDT.Util;
 using PuttyKeyFormats;
 using ScpChannels;
 using ScpReceivers;
-using Stubs;
 using SecshPublicKeys;
 
 namespace PuttyKeyFormats
@@ -281,7 +280,7 @@ namespace PuttyKeyFormats
             string pubName;
             string pubValue;
 
-            StringBuilder sb = new StringBuilder();;
+            StringBuilder sb = new StringBuilder();
             try
             {
                 // Skips any lines before the first header; running out of input here means the
@@ -793,13 +792,6 @@ namespace ScpReceivers
         public void OnUnhandledMessage(byte reason, byte[] msg, int offset, int length)
         {
         }
-    }
-}
-
-namespace Stubs
-{
-    internal class PlaceholderMarker
-    {
     }
 }
 
