@@ -18,7 +18,7 @@ using SecshPublicKeys;
 namespace PuttyKeyFormats
 {
     /// <summary>
-    /// Summary description for PuTTYPrivateKeyFormat.
+    /// Reads PuTTY private key files into key pairs.
     /// </summary>
     class PuttyPrivateKeyParser : KeyFormatBase
     {
@@ -43,8 +43,8 @@ namespace PuttyKeyFormats
         /// </summary>
         public static bool IsPuttyKey(byte[] serializedKey)
         {
-            string tmp = System.Text.Encoding.ASCII.GetString(serializedKey);
-            if (tmp.IndexOf(publicKeyHeader) >= 0 && tmp.IndexOf(macVerifyString) >= 0)
+            string text = System.Text.Encoding.ASCII.GetString(serializedKey);
+            if (text.IndexOf(publicKeyHeader) >= 0 && text.IndexOf(macVerifyString) >= 0)
             {
                 return true;
             }
@@ -77,18 +77,18 @@ namespace PuttyKeyFormats
                 CryptoStream shaStream = new CryptoStream(Stream.Null, sha, CryptoStreamMode.Write);
 
                 // create the aes key for this passphrase
-                byte[] aesKeyIV = new byte[4];
+                byte[] hashInput = new byte[4];
                 for (int i = 0; i < 4; i++)
                 {
-                    aesKeyIV[i] = 0x00;
+                    hashInput[i] = 0x00;
                 }
 
-                byte[] outKeyPart1 = new byte[4];
-                Array.Copy(aesKeyIV, outKeyPart1, aesKeyIV.Length);
+                byte[] counter = new byte[4];
+                Array.Copy(hashInput, counter, hashInput.Length);
 
-                shaStream.Write(aesKeyIV, 0, aesKeyIV.Length);
-                aesKeyIV = Encoding.ASCII.GetBytes(passPhrase);
-                shaStream.Write(aesKeyIV, 0, aesKeyIV.Length);
+                shaStream.Write(hashInput, 0, hashInput.Length);
+                hashInput = Encoding.ASCII.GetBytes(passPhrase);
+                shaStream.Write(hashInput, 0, hashInput.Length);
                 shaStream.FlushFinalBlock();
                 shaStream.Close();
 
@@ -99,26 +99,26 @@ namespace PuttyKeyFormats
                 sha.Initialize();
                 shaStream = new CryptoStream(Stream.Null, sha, CryptoStreamMode.Write);
 
-                // outKeyPart1 still holds the four zero bytes of counter 0, so setting its last
+                // counter still holds the four zero bytes of counter 0, so setting its last
                 // byte turns it into counter 1 for the second digest.
-                aesKeyIV = outKeyPart1;
-                aesKeyIV[aesKeyIV.Length - 1] = 0x01;
+                hashInput = counter;
+                hashInput[hashInput.Length - 1] = 0x01;
 
-                shaStream.Write(aesKeyIV, 0, aesKeyIV.Length);
-                aesKeyIV = Encoding.ASCII.GetBytes(passPhrase);
-                shaStream.Write(aesKeyIV, 0, aesKeyIV.Length);
+                shaStream.Write(hashInput, 0, hashInput.Length);
+                hashInput = Encoding.ASCII.GetBytes(passPhrase);
+                shaStream.Write(hashInput, 0, hashInput.Length);
                 shaStream.FlushFinalBlock();
                 shaStream.Close();
 
                 byte[] hPart2 = sha.Hash;
                 // 20 + 20 = 40 digest bytes are produced; only the first 32 are kept, so the last
                 // 8 bytes of the second digest are dropped.
-                byte[] ivKey = new byte[32];
+                byte[] aesKey = new byte[32];
                 using (MemoryStream ms = new MemoryStream())
                 {
                     ms.Write(hPart1, 0, hPart1.Length);
                     ms.Write(hPart2, 0, hPart2.Length);
-                    Array.Copy(ms.ToArray(), 0, ivKey, 0, 32);
+                    Array.Copy(ms.ToArray(), 0, aesKey, 0, 32);
                 }
 
                 // The IV is all zero bytes. A buffer of 32 is passed, longer than the 16-byte AES
@@ -130,7 +130,7 @@ namespace PuttyKeyFormats
                 }
 
                 // decrypt the blob
-                BlockCipher cipher = CipherFactory.CreateCipher(CipherFactory.AlgorithmFromName((string)headerValues[encAlgorithmHeader]), ivKey, iv);
+                BlockCipher cipher = CipherFactory.CreateCipher(CipherFactory.AlgorithmFromName((string)headerValues[encAlgorithmHeader]), aesKey, iv);
                 // The decrypted blob keeps the encrypted length, so any padding after the key
                 // fields stays in the buffer and is covered by the MAC.
                 unencPrivateBlob = new byte[encryptedBlob.Length];
@@ -158,42 +158,42 @@ namespace PuttyKeyFormats
             // MAC key = SHA-1 of the fixed label text followed by the passphrase. The passphrase
             // is only added when the file is encrypted, so an unencrypted file uses the label
             // alone.
-            var sha2 = new SHA1CryptoServiceProvider();
-            var sha2Stream = new CryptoStream(Stream.Null, sha2, CryptoStreamMode.Write);
-            byte[] aesKeyIV2 = Encoding.ASCII.GetBytes("putty-private-key-file-mac-key");
-            sha2Stream.Write(aesKeyIV2, 0, aesKeyIV2.Length);
+            var macKeySha = new SHA1CryptoServiceProvider();
+            var macKeyStream = new CryptoStream(Stream.Null, macKeySha, CryptoStreamMode.Write);
+            byte[] macKeyInput = Encoding.ASCII.GetBytes("putty-private-key-file-mac-key");
+            macKeyStream.Write(macKeyInput, 0, macKeyInput.Length);
             if (encrypted)
             {
-                aesKeyIV2 = Encoding.ASCII.GetBytes(passPhrase);
-                sha2Stream.Write(aesKeyIV2, 0, aesKeyIV2.Length);
+                macKeyInput = Encoding.ASCII.GetBytes(passPhrase);
+                macKeyStream.Write(macKeyInput, 0, macKeyInput.Length);
             }
-            sha2Stream.FlushFinalBlock();
-            sha2Stream.Close();
+            macKeyStream.FlushFinalBlock();
+            macKeyStream.Close();
 
-            byte[] macKey = sha2.Hash;
+            byte[] macKey = macKeySha.Hash;
 
             // HMAC-SHA1 is built by hand with two hashers: the inner one takes ipad followed by
             // the data, and the outer one takes opad followed by the inner digest.
-            var macSha = new SHA1CryptoServiceProvider();
-            var macStream = new CryptoStream(Stream.Null, macSha, CryptoStreamMode.Write);
-            var macSha2 = new SHA1CryptoServiceProvider();
-            var macStream2 = new CryptoStream(Stream.Null, macSha2, CryptoStreamMode.Write);
+            var innerSha = new SHA1CryptoServiceProvider();
+            var innerStream = new CryptoStream(Stream.Null, innerSha, CryptoStreamMode.Write);
+            var outerSha = new SHA1CryptoServiceProvider();
+            var outerStream = new CryptoStream(Stream.Null, outerSha, CryptoStreamMode.Write);
 
             // DoHMAC must run before the data is written, because the pads have to come first in
             // each hash stream.
-            DoHMAC(macStream, macStream2, macKey);
+            DoHMAC(innerStream, outerStream, macKey);
 
-            macStream.Write(macInput, 0, macInput.Length);
-            macStream.FlushFinalBlock();
-            macStream.Close();
+            innerStream.Write(macInput, 0, macInput.Length);
+            innerStream.FlushFinalBlock();
+            innerStream.Close();
 
-            byte[] hPart3 = macSha.Hash;
+            byte[] innerDigest = innerSha.Hash;
             // The outer hash is fed the finished inner digest, which completes HMAC = H(opad ||
             // H(ipad || data)).
-            macStream2.Write(hPart3, 0, hPart3.Length);
-            macStream2.FlushFinalBlock();
-            macStream2.Close();
-            string hashString = HexEncoder.Encode(macSha2.Hash);
+            outerStream.Write(innerDigest, 0, innerDigest.Length);
+            outerStream.FlushFinalBlock();
+            outerStream.Close();
+            string hashString = HexEncoder.Encode(outerSha.Hash);
             // The comparison ignores case, so upper- and lower-case hex in the file both match. On
             // an encrypted file a mismatch is reported as a wrong passphrase, because a bad
             // passphrase changes both the decrypted data and the MAC key.
@@ -253,17 +253,17 @@ namespace PuttyKeyFormats
         /// Standard HMAC pads for a 64-byte block. The key is XORed into the start of each pad; a
         /// 20-byte SHA-1 key is always shorter than 64 bytes, so it fits without hashing.
         /// </summary>
-        private void DoHMAC(CryptoStream crs, CryptoStream crs2, byte[] key)
+        private void DoHMAC(CryptoStream innerStream, CryptoStream outerStream, byte[] key)
         {
             byte[] ipad = new byte[64];
             byte[] opad = new byte[64];
             for (int i = 0; i < ipad.Length; i++) { ipad[i] = 0x36; }
             for (int i = 0; i < key.Length; i++) { ipad[i] ^= key[i]; }
-            crs.Write(ipad, 0, ipad.Length);
+            innerStream.Write(ipad, 0, ipad.Length);
 
             for (int i = 0; i < ipad.Length; i++) { opad[i] = 0x5C; }
             for (int i = 0; i < key.Length; i++) { opad[i] ^= key[i]; }
-            crs2.Write(opad, 0, opad.Length);
+            outerStream.Write(opad, 0, opad.Length);
         }
 
         /// <summary>
@@ -430,8 +430,8 @@ namespace ScpChannels
         {
             // Fixed mode 0644 in the SCP "C" line. The size is in bytes and the line must end with
             // a newline.
-            string Cmd = "C0644 " + size.ToString() + " " + filename + "\n";
-            SendString(Cmd);
+            string cmd = "C0644 " + size.ToString() + " " + filename + "\n";
+            SendString(cmd);
             ReadAck();
         }
 
@@ -449,8 +449,8 @@ namespace ScpChannels
 
         internal void SendFile(Stream fs, string filename, long size)
         {
-            string Cmd = "C0644 " + size.ToString() + " " + filename + "\n";
-            SendString(Cmd);
+            string cmd = "C0644 " + size.ToString() + " " + filename + "\n";
+            SendString(cmd);
             ReadAck();
             SendStream(fs, size);
             // A single zero byte after the data marks the end of the file, and the peer must then
@@ -550,9 +550,9 @@ namespace ScpChannels
         // scp message
         internal void SendOkAck()
         {
-            byte[] _ackBuf = new byte[1];
-            _ackBuf[0] = 0; // nul char
-            Transmit(_ackBuf);
+            byte[] ack = new byte[1];
+            ack[0] = 0; // nul char
+            Transmit(ack);
         }
 
         internal void SendString(string command)
@@ -562,9 +562,9 @@ namespace ScpChannels
 
         internal void SendErrorMessage(string error)
         {
-            byte[] _nakBuf = new byte[1];
-            _nakBuf[0] = 0x1;
-            Transmit(_nakBuf);
+            byte[] nak = new byte[1];
+            nak[0] = 0x1;
+            Transmit(nak);
             Transmit(System.Text.Encoding.ASCII.GetBytes(error));
         }
 
@@ -577,10 +577,10 @@ namespace ScpChannels
             int j = cmd.IndexOf(' ', i + 1);
             if (i == -1 || j == -1)
             {
-                string msg2 = "Syntax error in scp command";
-                logger.Error(msg2 + ": '" + cmd + "'");
-                SendErrorMessage(msg2);
-                throw new IOException(msg2);
+                string msg = "Syntax error in scp command";
+                logger.Error(msg + ": '" + cmd + "'");
+                SendErrorMessage(msg);
+                throw new IOException(msg);
             }
             args[0] = cmd.Substring(1, i - 1);
             args[1] = cmd.Substring(i + 1, j - (i + 1));
@@ -806,9 +806,9 @@ namespace SecshPublicKeys
 
         public bool CanHandle(byte[] serializedKey)
         {
-            string tmp = System.Text.Encoding.ASCII.GetString(serializedKey);
-            if (tmp.IndexOf("---- BEGIN SSH2 PUBLIC KEY ----") >= 0 &&
-                 tmp.IndexOf("---- END SSH2 PUBLIC KEY ----") >= 0)
+            string text = System.Text.Encoding.ASCII.GetString(serializedKey);
+            if (text.IndexOf("---- BEGIN SSH2 PUBLIC KEY ----") >= 0 &&
+                 text.IndexOf("---- END SSH2 PUBLIC KEY ----") >= 0)
             {
                 return true;
             }
@@ -826,9 +826,9 @@ namespace SecshPublicKeys
                 {
                     if ((pubLine = pubSr.ReadLine()) == null)
                     {
-                        string msg2 = "Incorrect file format - should start with '---- BEGIN SSH2 PUBLIC KEY ----'";
-                        logger.Error(msg2);
-                        throw new SFTPException(msg2);
+                        string msg = "Incorrect file format - should start with '---- BEGIN SSH2 PUBLIC KEY ----'";
+                        logger.Error(msg);
+                        throw new SFTPException(msg);
                     }
                 }
                 while (!pubLine.EndsWith("---- BEGIN SSH2 PUBLIC KEY ----"));
@@ -863,9 +863,9 @@ namespace SecshPublicKeys
                     publicKey += pubLine;
                     if ((pubLine = pubSr.ReadLine()) == null)
                     {
-                        string msg2 = "Incorrect file format - data missing";
-                        logger.Error(msg2);
-                        throw new SFTPException(msg2);
+                        string msg = "Incorrect file format - data missing";
+                        logger.Error(msg);
+                        throw new SFTPException(msg);
                     }
                 } while (!pubLine.EndsWith("---- END SSH2 PUBLIC KEY ----"));
 
