@@ -544,7 +544,7 @@ namespace EnterpriseDT.Net.Ftp
 			};
 			// Default paths are shown with their placeholders unresolved, so the help text matches
 			// on any machine.
-			var helpTwo = new[]
+			var otherOptionsHelp = new[]
 			{
 				"-cf or -ConfigFilePath - path of the configuration file - defaults to " + PathDefaults.ConfigFilePath,
 				"-ud or -UploadDir - local directory in which files should be dropped - defaults to " + PathDefaults.UploadDir,
@@ -567,7 +567,7 @@ namespace EnterpriseDT.Net.Ftp
 				"-np or -NotificationFilePath - path of notification file (format is Extended Logging Format)",
 				"-nf or -NotificationFields - fields of notification file - defaults to " + PathDefaults.NotificationFields,
 			};
-			return includeAllOptions ? help.Concat(helpTwo) : help;
+			return includeAllOptions ? help.Concat(otherOptionsHelp) : help;
 		}
 
 		public override string ToString()
@@ -581,7 +581,7 @@ namespace EnterpriseDT.Net.Ftp
 		/// </summary>
 		public string[] ToStrings()
 		{
-			var lines = new[]
+			return new[]
 			{
 				$"AutoCreateDirectories = {AutoCreateDirectories}",
 				"RootDirectory = " + RootDirectory,
@@ -614,7 +614,6 @@ namespace EnterpriseDT.Net.Ftp
 				"NotificationFilePath = " + NotificationFilePath,
 				"NotificationFields = " + NotificationFields,
 			};
-			return lines;
 		}
 
 		public void WriteToLog(Level level)

@@ -80,7 +80,7 @@ namespace EnterpriseDT.Net.Ftp
         private static void SetUpLogging(AgentConfiguration config)
         {
             // LogLevel and Level list their members in the same order.
-            Logger.CurrentLevel = (Level)(int)config.LogLevel;
+            Logger.CurrentLevel = (Level)config.LogLevel;
             if (config.AutoCreateDirectories)
             {
                 CompleteAgent.CreateDirectoryIfMissing(Path.GetDirectoryName(Path.GetFullPath(config.LogFilePath)));
